@@ -14,11 +14,11 @@ namespace utilitytools
         {
             // The checksum covers address, count, data and func only. The leading and trailing 03
             // are left out.
-            string lenAndCommand = address + " " + data.Trim().Split(' ').Length.ToString("00") + " " + data + " " + func;
+            string lenAndCommand = address + " " + data.Trim().Split(' ').Length.ToString("X2") + " " + data + " " + func;
             // Frame layout: 03, address, data byte count, data, func, checksum, 03. Example:
             // address "01", data "0A 0B", func "05" gives count "02", checksum 01^02^0A^0B^05 =
             // 07, frame "03 01 02 0A 0B 05 07 03".
-            string fullCommand = "03 " + address + " " + data.Trim().Split(' ').Length.ToString("00") + " " + data + " " + func + " " + checkSum(lenAndCommand.Trim()) + " 03";
+            string fullCommand = "03 " + address + " " + data.Trim().Split(' ').Length.ToString("X2") + " " + data + " " + func + " " + checkSum(lenAndCommand.Trim()) + " 03";
             return fullCommand;
         }
 
@@ -147,8 +147,7 @@ namespace utilitytools
             sp.Open();
 
 
-            // This is the configured driver buffer size, not the number of bytes received.
-            return sp.ReadBufferSize;
+            return sp.BytesToRead;
 
         }
 
