@@ -45,6 +45,7 @@ namespace utilitytools
             Byte[] bytesBuffer = new Byte[numOfByteInBuffer + 1];
 
             sp.Read(bytesBuffer, 0, numOfByteInBuffer);
+            sp.Close();
 
             // Byte 2 of the reply is the data length. A reply shorter than 4 + that length makes
             // the copy below throw.
@@ -55,8 +56,6 @@ namespace utilitytools
             {
                 finalBytes[i - 4] = bytesBuffer[i];
             }
-
-            sp.Close();
 
             return System.Text.Encoding.Default.GetString(finalBytes);
         }
@@ -102,6 +101,7 @@ namespace utilitytools
             }
             catch (Exception err)
             {
+                sp.Close();
                 throw err;
             }
             finally
@@ -116,6 +116,7 @@ namespace utilitytools
             int numOfByteInBuffer = sp.BytesToRead;
             Byte[] bytesBuffer = new Byte[numOfByteInBuffer + 1];
             sp.Read(bytesBuffer, 0, numOfByteInBuffer);
+            sp.Close();
 
             // Byte 2 of the reply is the data length, and the data starts at byte 4.
             Byte[] finalBytes = new Byte[bytesBuffer[2]];
@@ -125,8 +126,6 @@ namespace utilitytools
             {
                 finalBytes[i - 4] = bytesBuffer[i];
             }
-
-            sp.Close();
 
             string readFeedBack = System.Text.Encoding.Default.GetString(finalBytes);
 
@@ -146,8 +145,10 @@ namespace utilitytools
 
             sp.Open();
 
+            int numOfByteInBuffer = sp.BytesToRead;
+            sp.Close();
 
-            return sp.BytesToRead;
+            return numOfByteInBuffer;
 
         }
 
@@ -290,6 +291,16 @@ namespace utilitytools
 
             xlWorkBook.Save();
             xlWorkBook.Close();
+            xlApp.Quit();
+
+            // Releasing the interop objects lets the spreadsheet application exit. The stand-in
+            // used off Windows holds no COM objects.
+            if (Marshal.IsComObject(xlApp))
+            {
+                Marshal.ReleaseComObject(xlWorkSheet);
+                Marshal.ReleaseComObject(xlWorkBook);
+                Marshal.ReleaseComObject(xlApp);
+            }
 
         }
     }

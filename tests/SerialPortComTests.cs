@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
 using stubs;
 using utilitytools;
@@ -35,12 +36,14 @@ namespace tests
         public void SaveToExcelWritesHeadersAndRows()
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
+            int running = Microsoft.Office.Interop.Excel.Application.Running;
             com.saveToExcel(folder, "MG996R", "P42", new[] { "T", "V", "I", "D", "S" }, new[] { "Cold", "Hot" }, new double[,] { { 1, 2, 3, 4, 5 }, { 6, 7, 8, 9, 10 } });
 
             string file = Assert.Single(Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
             Assert.StartsWith("ServoMotor", Path.GetFileName(Path.GetDirectoryName(file)));
             Assert.Equal("ServoMotor MG996R P42", Path.GetFileName(file));
             Assert.Equal(new[] { "Test Type\tT\tV\tI\tD\tS", "Cold\t1\t2\t3\t4\t5", "Hot\t6\t7\t8\t9\t10" }, File.ReadAllLines(file));
+            Assert.Equal(running, Microsoft.Office.Interop.Excel.Application.Running);
         }
 
         [Fact]
@@ -59,10 +62,18 @@ namespace tests
             {
                 com.writeCommand(com.buildCommand("01", "05", "0A 0B"), rig.PortName);
                 Thread.Sleep(1000);
+                int handles = OpenHandles(rig.PortName);
                 // 03, address, length, func, "OK", checksum, 03
                 Assert.Equal(8, com.byteAtPort(rig.PortName));
+                Assert.Equal(handles, OpenHandles(rig.PortName));
                 Assert.Equal("OK", com.readCommand(rig.PortName));
             }
+        }
+
+        // The file handles this process holds open on the port.
+        private static int OpenHandles(string portName)
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget == portName);
         }
     }
 }

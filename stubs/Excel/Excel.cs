@@ -14,7 +14,20 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Application
     {
+        // Each Application stands for a running spreadsheet process, until it is quit.
+        public static int Running { get; private set; }
+
+        public Application()
+        {
+            Running++;
+        }
+
         public Workbooks Workbooks { get; } = new Workbooks();
+
+        public void Quit()
+        {
+            Running--;
+        }
     }
 
     public class Workbooks
