@@ -104,10 +104,6 @@ namespace utilitytools
                 sp.Close();
                 throw err;
             }
-            finally
-            {
-            }
-
 
             // The port stays open after the write so the reply can be read on the same handle. The
             // wait gives the device time to answer, because only bytes already buffered are read.
