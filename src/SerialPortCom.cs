@@ -18,8 +18,7 @@ namespace utilitytools
             // Frame layout: 03, address, data byte count, data, func, checksum, 03. Example:
             // address "01", data "0A 0B", func "05" gives count "02", checksum 01^02^0A^0B^05 =
             // 07, frame "03 01 02 0A 0B 05 07 03".
-            string fullCommand = "03 " + address + " " + data.Trim().Split(' ').Length.ToString("X2") + " " + data + " " + func + " " + checkSum(lenAndCommand.Trim()) + " 03";
-            return fullCommand;
+            return "03 " + address + " " + data.Trim().Split(' ').Length.ToString("X2") + " " + data + " " + func + " " + checkSum(lenAndCommand.Trim()) + " 03";
         }
 
         public string checkSum(string inputString)
@@ -123,9 +122,7 @@ namespace utilitytools
                 finalBytes[i - 4] = bytesBuffer[i];
             }
 
-            string readFeedBack = System.Text.Encoding.Default.GetString(finalBytes);
-
-            return readFeedBack;
+            return System.Text.Encoding.Default.GetString(finalBytes);
         }
 
         public int byteAtPort(string PortName)
@@ -150,9 +147,7 @@ namespace utilitytools
 
         public Byte[] convertToByteArray(string command)
         {
-            var b = command.Split(' ').Select(s => System.Convert.ToByte(s, 16)).ToArray();
-
-            return b;
+            return command.Split(' ').Select(s => System.Convert.ToByte(s, 16)).ToArray();
 
         }
 
@@ -229,10 +224,9 @@ namespace utilitytools
 
         public void saveToExcel(string path, string servoType, string partNumber, string[] columnHeader, string[] rowHeader, Double[,] dataInput)
         {
-            DateTime theDate = DateTime.Now;
             // "/" and ":" from the date text are not allowed in folder names, so they are
             // replaced.
-            String timeNow = theDate.ToString().Replace("/", "_").Replace(":", "-");
+            String timeNow = DateTime.Now.ToString().Replace("/", "_").Replace(":", "-");
             
             Directory.CreateDirectory(path+"/ServoMotor" + timeNow);
 
